@@ -208,9 +208,7 @@ namespace ImageGear.TWAIN
 			object obj = null;
 			switch(GetValueType())
 			{
- 				// INT8 is read as an unsigned byte, so a stored -1 comes back as 255, the same as
- 				// UINT8.
- 				case ItemType.INT8:		obj = (long)Marshal.ReadByte(item);	break;
+ 				case ItemType.INT8:		obj = (long)(sbyte)Marshal.ReadByte(item);	break;
 
 				case ItemType.INT16:		obj = (long)Marshal.ReadInt16(item);break;
 				case ItemType.INT32:		obj = (long)Marshal.ReadInt32(item);break;
@@ -268,13 +266,12 @@ namespace ImageGear.TWAIN
 				case ItemType.UINT8:	Marshal.WriteByte ( item,  Convert.ToByte(value));  break;
 
 				case ItemType.INT16:		Marshal.WriteInt16( item,  Convert.ToInt16(value)); break;
-				// Unsigned 16- and 32-bit values go through signed conversions, so a value above
-				// the signed maximum, e.g. 40000 for UINT16, makes Convert throw an
-				// OverflowException.
-				case ItemType.UINT16:	Marshal.WriteInt16( item,  Convert.ToInt16(value));  break;
+				// Unsigned 16- and 32-bit values are converted unsigned and their bits written, so
+				// e.g. 40000 for UINT16 fits.
+				case ItemType.UINT16:	Marshal.WriteInt16( item,  (short)Convert.ToUInt16(value));  break;
 
 				case ItemType.INT32:		Marshal.WriteInt32( item,  Convert.ToInt32(value)); break;
-				case ItemType.UINT32:	Marshal.WriteInt32( item,  Convert.ToInt32(value));  break;
+				case ItemType.UINT32:	Marshal.WriteInt32( item,  (int)Convert.ToUInt32(value));  break;
 
 				case ItemType.BOOL:		Marshal.WriteInt16( item,  Convert.ToInt16(value));  break;
 				case ItemType.FIX32:

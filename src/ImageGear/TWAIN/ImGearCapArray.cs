@@ -27,8 +27,8 @@ namespace ImageGear.TWAIN
         {
         }
         /// <summary>
-        /// Reads and writes go straight into native memory. An index at or past Count raises
-        /// ArrayOutOfRange.
+        /// Reads and writes go straight into native memory. A negative index, or one at or past
+        /// Count, raises ArrayOutOfRange.
         /// </summary>
         public object this[int index] {
             get {
@@ -127,12 +127,12 @@ namespace ImageGear.TWAIN
         {
             // increase size of data structure
             int newItems = ArraySize + 1;
-            // reallocate memory
-            GlobalUnlock(containerInfo.hContainer);
-            m_Data = IntPtr.Zero;
             // The header plus every item, counting the new one. For example, a header of 12 bytes
             // and 4-byte items with two existing values gives 12 + 4*3 = 24 bytes.
             int newSize = System.Runtime.InteropServices.Marshal.SizeOf(m_ContainerType) + GetValueSize(GetValueType()) * newItems;
+            // reallocate memory
+            GlobalUnlock(containerInfo.hContainer);
+            m_Data = IntPtr.Zero;
             // ReAllocHGlobal can move the block, so the handle is replaced and m_Data is taken
             // again from the new lock.
             IntPtr newContainer = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(containerInfo.hContainer, (IntPtr)newSize);
@@ -154,8 +154,7 @@ namespace ImageGear.TWAIN
         private IntPtr GetItemPtr(int index) {
             IntPtr itemList = new IntPtr();
 
-            // Negative indexes are not rejected here.
-            if (index >= ArraySize) ImGearException.ThrowError(ImGearErrorCodes.ArrayOutOfRange);
+            if (index < 0 || index >= ArraySize) ImGearException.ThrowError(ImGearErrorCodes.ArrayOutOfRange);
             itemList = GetContainerFieldPtr(m_ContainerType, App.Text.StringCatalog.GetString(0x74c3f628));
 
             IntPtr itemPtr = (IntPtr)(itemList.ToInt64() + GetValueSize(GetValueType()) * index);

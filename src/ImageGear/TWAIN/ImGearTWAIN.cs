@@ -5,6 +5,9 @@ using System.Runtime.InteropServices;
 
 using ImageGear.Core;
 using ImageGear.Formats;
+using TwainEnums = App.FixedPoint;
+using TwainArgs = NativeStructs;
+using TwainStrings = App.Text;
 
 
 namespace ImageGear.TWAIN
