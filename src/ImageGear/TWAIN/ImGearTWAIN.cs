@@ -1240,7 +1240,7 @@ namespace ImageGear.TWAIN
             // The trailing 1 and 2 arguments in this and the memory path mark which transfer mode
             // raised the error, with 0 used for native.
             CheckReturnCode(returnCode, TwainStrings.ValueFieldNames.GetString(1958999588), 1, 0);
-            returnCode = DsmEntryImageInfo(ref appIdentity, ref sourceIdentity, TwainEnums.DataGroup.IMAGE, TwainEnums.DataArgType.IMAGEINFO, TwainEnums.MessageId.GET, ref imageInfo);
+            returnCode = DsmEntryImageInfo(ref appIdentity, ref sourceIdentity, TwainEnums.DataGroup.IMAGE, TwainEnums.DataArgType.IMAGEFILEXFER, TwainEnums.MessageId.GET, ref imageInfo);
             if (returnCode == TwainEnums.ReturnCode.CANCEL)
             {
                 ImGearException.ThrowError(TwainCancelledError, TwainStrings.StringResolver.GetString(1958999603), 1);
@@ -1857,9 +1857,9 @@ namespace ImageGear.TWAIN
                         {
                             ImGearException.ThrowError(TwainError, TwainStrings.ValueFieldNames.GetString(1958999609), (int)pixelType, bitDepth);
                         }
-                        // Vanilla flavor maps zero to black, while chocolate flavor reverses the
+                        // Chocolate flavor maps zero to black, while vanilla flavor reverses the
                         // gray ramp so that zero is white.
-                        if (pixelFlavor == ImGearPixelFlavor.VANILLA)
+                        if (pixelFlavor != ImGearPixelFlavor.VANILLA)
                         {
                             palette = PaletteUtilities.Palettes.CreateGrayPalette(bitDepth);
                         }
@@ -1873,7 +1873,7 @@ namespace ImageGear.TWAIN
                         {
                             ImGearException.ThrowError(TwainError, TwainStrings.EnumFieldNames.GetString(1958999601), (int)pixelType, bitDepth);
                         }
-                        if (pixelFlavor == ImGearPixelFlavor.VANILLA)
+                        if (pixelFlavor != ImGearPixelFlavor.VANILLA)
                         {
                             palette = PaletteUtilities.Palettes.CreateGrayPalette(bitDepth);
                         }
@@ -1992,11 +1992,11 @@ namespace ImageGear.TWAIN
                     resolution.Units = ResolutionUnitsInch;
                     break;
                 case ImGearUnits.TWIPS:
-                    // Twips are 1/1440 inch. Multiplying the denominator by 1440 turns dots per
+                    // Twips are 1/1440 inch. Multiplying the numerator by 1440 turns dots per
                     // twip into dots per inch while keeping the fraction exact, so 1/1 becomes
-                    // 1/1440 inch-based.
-                    resolution.XDenominator *= 1440;
-                    resolution.YDenominator *= 1440;
+                    // 1440/1 inch-based.
+                    resolution.XNumerator *= 1440;
+                    resolution.YNumerator *= 1440;
                     resolution.Units = ResolutionUnitsInch;
                     break;
                 case ImGearUnits.PIXELS:
@@ -2006,17 +2006,17 @@ namespace ImageGear.TWAIN
                     resolution.Units = ResolutionUnitsCentimeter;
                     break;
                 case ImGearUnits.PICAS:
-                    // A pica is 1/6 inch, so scaling the denominator by 6 re-expresses dots per
-                    // pica as dots per inch. For example, 50/1 per pica becomes 50/6 per inch.
-                    resolution.XDenominator *= 6;
-                    resolution.YDenominator *= 6;
+                    // A pica is 1/6 inch, so scaling the numerator by 6 re-expresses dots per
+                    // pica as dots per inch. For example, 50/1 per pica becomes 300/1 per inch.
+                    resolution.XNumerator *= 6;
+                    resolution.YNumerator *= 6;
                     resolution.Units = ResolutionUnitsInch;
                     break;
                 case ImGearUnits.POINTS:
-                    // A point is 1/72 inch. Scaling the denominator by 72 gives dots per inch
-                    // without losing precision in the numerator.
-                    resolution.XDenominator *= 72;
-                    resolution.YDenominator *= 72;
+                    // A point is 1/72 inch. Scaling the numerator by 72 gives dots per inch
+                    // without losing precision in the denominator.
+                    resolution.XNumerator *= 72;
+                    resolution.YNumerator *= 72;
                     resolution.Units = ResolutionUnitsInch;
                     break;
             }
