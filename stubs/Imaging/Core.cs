@@ -52,11 +52,9 @@ namespace ImageGear.Core
     /// <summary>The licence check. No licence can be installed here, so no component is licensed.</summary>
     public static class ImGearLicense
     {
-        private static readonly Dictionary<CoreIO.LicenseComponent, int> registered = new Dictionary<CoreIO.LicenseComponent, int>();
-
+        /// <summary>Registration is taken; it licenses nothing.</summary>
         public static void RegisterComponent(CoreIO.LicenseComponent component, int version)
         {
-            registered[component] = version;
         }
 
         public static bool IsComponentLicensed()

@@ -679,10 +679,6 @@ static int image_layout(Source *s, unsigned short msg, TW_IMAGELAYOUT *layout)
         s->layoutSet = 1;
         return SUCCESS;
     }
-    if (msg == MSG_RESET) {
-        s->layoutSet = 0;
-        return SUCCESS;
-    }
     memset(layout, 0, sizeof *layout);
     if (s->layoutSet) layout->Frame = s->layout;
     else if (s->pageCount) {
@@ -865,16 +861,10 @@ static int file_system(Source *s, unsigned short msg, TW_FILESYSTEM *fs)
         return SUCCESS;
     }
     if (msg == MSG_FORMATMEDIA) {
-        int count = 0;
         char root[8192];
         disk_path(s, "", root);
-        char **names = list_dir(root, 0, NULL, &count);
-        for (int i = 0; i < count; i++) {
-            char child[8192];
-            snprintf(child, sizeof child, "%s/%s", root, names[i]);
-            remove_tree(child);
-        }
-        free_list(names, count);
+        remove_tree(root);
+        mkdir(root, 0777);
         strcpy(s->cwd, "/");
         return SUCCESS;
     }
@@ -1023,7 +1013,7 @@ static int source(Source *s, unsigned int dg, unsigned short dat, unsigned short
         case DAT_CUSTOMDSDATA: return custom_data(s, msg, data);
         case DAT_FILESYSTEM: return file_system(s, msg, data);
         }
-    } else if (dg == DG_IMAGE && (msg == MSG_GET || (dat == DAT_IMAGELAYOUT && (msg == MSG_SET || msg == MSG_RESET)))) {
+    } else if (dg == DG_IMAGE && (msg == MSG_GET || (dat == DAT_IMAGELAYOUT && msg == MSG_SET))) {
         switch (dat) {
         case DAT_IMAGEINFO: return image_info(s, data);
         case DAT_IMAGENATIVEXFER: return native_transfer(s, data);

@@ -24,11 +24,11 @@ namespace Twain.Tests
         public static ImGearTWAIN CreateComponent()
         {
             ImGearTWAIN twain = (ImGearTWAIN)RuntimeHelpers.GetUninitializedObject(typeof(ImGearTWAIN));
-            Set(twain, "useUI", true);
-            Set(twain, "applicationName", Hidden("EnumFieldNames", 1958999606));
-            Set(twain, "imageFileName", Path.GetTempPath());
-            Set(twain, "audioFileName", Path.GetTempPath());
-            Set(twain, "twainDriverPath", Environment.GetEnvironmentVariable(Hidden("EnumFieldNames", 1958999605)) + Hidden("StringResolver", 1958999563));
+            SetField(twain, "useUI", true);
+            SetField(twain, "applicationName", Hidden("EnumFieldNames", 1958999606));
+            SetField(twain, "imageFileName", Path.GetTempPath());
+            SetField(twain, "audioFileName", Path.GetTempPath());
+            SetField(twain, "twainDriverPath", Environment.GetEnvironmentVariable(Hidden("EnumFieldNames", 1958999605)) + Hidden("StringResolver", 1958999563));
             FieldInfo settings = typeof(ImGearTWAIN).GetField("scanFileSettings", BindingFlags.Instance | BindingFlags.NonPublic);
             object value = Activator.CreateInstance(settings.FieldType);
             // FileFormat (unknown, 0) and MultiPageScan (false) keep their defaults.
@@ -43,7 +43,13 @@ namespace Twain.Tests
             return (string)typeof(ImGearTWAIN).Assembly.GetType("App.Text." + className).GetMethod("GetString").Invoke(null, new object[] { id });
         }
 
-        private static void Set(ImGearTWAIN twain, string field, object value)
+        /// <summary>Sets a capability of the open source to one value.</summary>
+        public static void Set(ImGearTWAIN twain, ImGearCapabilities id, long value)
+        {
+            twain.SetCapability(new ImGearCapOneValue(id) { Value = value }, ImGearMessages.SET);
+        }
+
+        private static void SetField(ImGearTWAIN twain, string field, object value)
         {
             typeof(ImGearTWAIN).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(twain, value);
         }

@@ -7,6 +7,7 @@ using ImageGear.Formats;
 using ImageGear.TWAIN;
 using SkiaSharp;
 using Xunit;
+using static Twain.Tests.Behind;
 
 namespace Twain.Tests
 {
@@ -14,11 +15,6 @@ namespace Twain.Tests
     public class FileTests
     {
         private static readonly ImGearPage[] Papers = { Paper.Gray(37, 23, 1), Paper.Gray(37, 23, 8), Paper.Rgb(37, 23), Paper.Colored(37, 23) };
-
-        private static void Set(ImGearTWAIN twain, ImGearCapabilities id, long value)
-        {
-            twain.SetCapability(new ImGearCapOneValue(id) { Value = value }, ImGearMessages.SET);
-        }
 
         /// <summary>The name that AcquireToFile gives page n when each page has a file of its own.</summary>
         private static string PageFile(string baseName, int page, string extension)

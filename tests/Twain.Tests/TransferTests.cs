@@ -5,6 +5,7 @@ using BitMiracle.LibTiff.Classic;
 using ImageGear.Core;
 using ImageGear.TWAIN;
 using Xunit;
+using static Twain.Tests.Behind;
 
 namespace Twain.Tests
 {
@@ -15,11 +16,6 @@ namespace Twain.Tests
         {
             Paper.Gray(37, 23, 1), Paper.Gray(37, 23, 4), Paper.Gray(37, 23, 8), Paper.Colored(37, 23), Paper.Rgb(37, 23)
         };
-
-        private static void Set(ImGearTWAIN twain, ImGearCapabilities id, long value)
-        {
-            twain.SetCapability(new ImGearCapOneValue(id) { Value = value }, ImGearMessages.SET);
-        }
 
         [Theory]
         [InlineData(ImGearXferType.NATIVE, ImGearPixelFlavor.CHOCOLATE)]
