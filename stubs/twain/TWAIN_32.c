@@ -239,10 +239,9 @@ static void unload_page(Source *s)
     s->page.index = -1;
 }
 
-/* The page in hand: the one being sent in a session, else the first. NULL with no paper. */
-static Page *page_in_hand(Source *s)
+/* The page at index, loaded once and kept while it is in use. NULL past the paper. */
+static Page *page_at(Source *s, int index)
 {
-    int index = s->enabled && s->sent < s->pageCount ? s->sent : 0;
     if (index >= s->pageCount) return NULL;
     if (s->page.index == index && s->page.file) return &s->page;
     unload_page(s);
@@ -273,6 +272,12 @@ static Page *page_in_hand(Source *s)
     p->palette = file + 14 + i32(file + 14);
     p->pixels = file + i32(file + 10);
     return p;
+}
+
+/* The page in hand: the one being sent in a session, else the first. NULL with no paper. */
+static Page *page_in_hand(Source *s)
+{
+    return page_at(s, s->enabled && s->sent < s->pageCount ? s->sent : 0);
 }
 
 static int sample(const Page *p, int x, int y)
@@ -682,10 +687,7 @@ static int image_layout(Source *s, unsigned short msg, TW_IMAGELAYOUT *layout)
     memset(layout, 0, sizeof *layout);
     if (s->layoutSet) layout->Frame = s->layout;
     else if (s->pageCount) {
-        int saved = s->enabled;
-        s->enabled = 0;
-        Page *p = page_in_hand(s);
-        s->enabled = saved;
+        Page *p = page_at(s, 0);
         int pixels = (int)s->current[cap_index(ICAP_UNITS)] == 5;
         double perInch = units_per_inch(s);
         if (p) {
