@@ -29,9 +29,9 @@ namespace Twain.Tests
         [Fact]
         public void SignedAndUnsignedItemsKeepTheirRange()
         {
-            // An id the code does not list holds INT8 items, where a stored 0xFF is -1; 40000 and 3e9
-            // are above the signed maxima.
-            using (ImGearCapOneValue custom = new ImGearCapOneValue((ImGearCapabilities)0x8000) { Value = 0xFF })
+            // An id the code does not list holds INT8 items, which are signed; 40000 and 3e9 are
+            // above the signed maxima.
+            using (ImGearCapOneValue custom = new ImGearCapOneValue((ImGearCapabilities)0x8000) { Value = -1 })
             using (ImGearCapOneValue xferMech = new ImGearCapOneValue(ImGearCapabilities.ICAP_XFERMECH) { Value = 40000L })
             using (ImGearCapOneValue endorser = new ImGearCapOneValue(ImGearCapabilities.CAP_ENDORSER) { Value = 3000000000L })
             {
@@ -51,6 +51,18 @@ namespace Twain.Tests
                 capability.Value = caption;
                 Assert.Equal(ImGearCapabilities.CAP_CAPTION, capability.ID);
                 Assert.Equal(caption, capability.Value);
+            }
+        }
+
+        [Fact]
+        public void AStringLongerThanItsSlotIsCutToTheSlot()
+        {
+            // STR32 holds 34 bytes: 33 characters and the terminator.
+            using (ImGearCapArray halftones = new ImGearCapArray(ImGearCapabilities.ICAP_HALFTONES))
+            {
+                halftones.Add(new string('a', 40));
+                halftones.Add("b");
+                Assert.Equal(new object[] { new string('a', 33), "b" }, new[] { halftones[0], halftones[1] });
             }
         }
 

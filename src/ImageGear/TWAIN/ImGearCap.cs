@@ -262,7 +262,7 @@ namespace ImageGear.TWAIN
 		{
 			switch(GetValueType())
 			{
-				case ItemType.INT8:		Marshal.WriteByte ( item,  Convert.ToByte(value));  break;
+				case ItemType.INT8:		Marshal.WriteByte ( item,  (byte)Convert.ToSByte(value));  break;
 				case ItemType.UINT8:	Marshal.WriteByte ( item,  Convert.ToByte(value));  break;
 
 				case ItemType.INT16:		Marshal.WriteInt16( item,  Convert.ToInt16(value)); break;
@@ -300,11 +300,12 @@ namespace ImageGear.TWAIN
 				case ItemType.UNI512:
 					string str_val = Convert.ToString(value);
 					// The string is encoded with the system ANSI code page and a terminator is
-					// appended. Its length is not checked against the slot size from GetValueSize,
-					// so the caller has to keep the text short enough, e.g. at most 33 bytes with
-					// the terminator for STR32.
+					// appended. Longer text is cut to the slot size from GetValueSize, e.g. 33
+					// bytes and the terminator for STR32.
 					byte [] byte_val = Encoding.Default.GetBytes(str_val + "\0");
-					Marshal.Copy(byte_val, 0, item, byte_val.Length);
+					int slot_size = GetValueSize(GetValueType());
+					if (byte_val.Length > slot_size) byte_val[slot_size - 1] = 0;
+					Marshal.Copy(byte_val, 0, item, Math.Min(byte_val.Length, slot_size));
 					break;
 				default:
 					ImGearException.ThrowError(ImGearErrorCodes.TWAIN_CONTAINER_TYPE, Res.GetString("capTypeContainterWrong"));

@@ -734,7 +734,7 @@ namespace ImageGear.TWAIN
                 ImGearException.ThrowError(TwainError, TwainStrings.EnumFieldNames.GetString(1958999597));
             }
             // The current image is fetched with the UI hidden, and the source is always disabled
-            // again, even when the transfer throws.
+            // again, even when the transfer throws; a failed transfer has disabled it already.
             EnableSource(false);
             try
             {
@@ -744,7 +744,7 @@ namespace ImageGear.TWAIN
             }
             finally
             {
-                DisableSource();
+                if (sourceEnabled) DisableSource();
             }
         }
 
@@ -1515,8 +1515,8 @@ namespace ImageGear.TWAIN
                                     {
                                         // 1-bit and 4-bit rows are packed, so they are unpacked to
                                         // one byte per sample first. Deeper rows are copied as is,
-                                        // capped at the smaller of the row length and the sample
-                                        // count.
+                                        // capped at the smaller of the row length and the samples'
+                                        // size in bytes.
                                         switch (page.DIB.ChannelDepths[0])
                                         {
                                             case 1:
@@ -1528,7 +1528,8 @@ namespace ImageGear.TWAIN
                                                 PixelConversion.BitUnpacker.UnpackFourBit(rowBytes, 0, (byte[])rowValues, 0, columns);
                                                 break;
                                             default:
-                                                Marshal.Copy(rowPointer, (byte[])rowValues, 0, Math.Min((int)memoryTransfer.BytesPerRow, columns * channelCount));
+                                                Marshal.Copy(rowPointer, rowBytes, 0, (int)memoryTransfer.BytesPerRow);
+                                                Buffer.BlockCopy(rowBytes, 0, rowValues, 0, Math.Min(rowBytes.Length, Buffer.ByteLength(rowValues)));
                                                 break;
                                         }
                                         ImGearPixelArray pixels = new ImGearPixelArray(columns, channelCount, bitsPerChannel);
