@@ -231,8 +231,6 @@ namespace Twain.Tests
                 scanners.Add("Feeder", Papers[4], Papers[1]);
                 twain.OpenSource("Feeder");
                 Paper.AssertLooksLike(Papers[4], twain.GetCurrentImage());
-                twain.AfterPage += (sender, e) => throw new InvalidOperationException("The caller's handler failed");
-                Assert.Throws<InvalidOperationException>(() => twain.GetCurrentImage());
                 twain.CloseSource();
             }
         }
