@@ -275,22 +275,22 @@ namespace ImageGear.TWAIN
 
 				case ItemType.BOOL:		Marshal.WriteInt16( item,  Convert.ToInt16(value));  break;
 				case ItemType.FIX32:
-					FixedNumber tmp = new FixedNumber();
-					tmp.SetFromDouble(Convert.ToDouble(value));
+					FixedNumber fix = new FixedNumber();
+					fix.SetFromDouble(Convert.ToDouble(value));
 					// The true flag frees the old contents at the target before writing; this
 					// matters only for structures that hold references.
-					Marshal.StructureToPtr(tmp, item, true);
+					Marshal.StructureToPtr(fix, item, true);
 					break;
 				case ItemType.FRAME:
-					TwainStructs.Frame temp = new TwainStructs.Frame();
+					TwainStructs.Frame frame = new TwainStructs.Frame();
 					// The value has to be an ImGearDoubleRectangle; any other type makes this cast
 					// throw InvalidCastException.
-					ImGearDoubleRectangle new_val = (ImGearDoubleRectangle)value;
-					temp.Left.SetFromDouble(new_val.Left);
-					temp.Top.SetFromDouble(new_val.Top);
-					temp.Right.SetFromDouble(new_val.Right);
-					temp.Bottom.SetFromDouble(new_val.Bottom);
-					Marshal.StructureToPtr(temp, item, true);
+					ImGearDoubleRectangle rect = (ImGearDoubleRectangle)value;
+					frame.Left.SetFromDouble(rect.Left);
+					frame.Top.SetFromDouble(rect.Top);
+					frame.Right.SetFromDouble(rect.Right);
+					frame.Bottom.SetFromDouble(rect.Bottom);
+					Marshal.StructureToPtr(frame, item, true);
 					break;
 				case ItemType.STR32:
 				case ItemType.STR64:
@@ -317,9 +317,9 @@ namespace ImageGear.TWAIN
 		{
 			ItemType valueType = ItemType.INT8;
 
-			// Capability IDs up to 259 default to INT8, except for the ones listed below;
-			// XFERCOUNT is checked first and returns INT16.
-			if ((int)capability <= 259)
+			// Capability IDs up to ICAP_XFERMECH default to INT8, except for the ones listed
+			// below; XFERCOUNT is checked first and returns INT16.
+			if (capability <= ImGearCapabilities.ICAP_XFERMECH)
 			{
 				if (capability == ImGearCapabilities.CAP_XFERCOUNT)
 					return ItemType.INT16;
@@ -498,7 +498,7 @@ namespace ImageGear.TWAIN
 			// Field address = locked base plus the field's marshalled offset, e.g. a base of
 			// 0x1000 and an offset of 8 give 0x1008; this is valid only while the handle stays
 			// locked by SetContainerInfo.
-			return (IntPtr)((long)((IntPtr)m_Data).ToInt64()+ (long)Marshal.OffsetOf(structType, fieldName).ToInt64());
+			return (IntPtr)(m_Data.ToInt64() + Marshal.OffsetOf(structType, fieldName).ToInt64());
 		}
 		#region Externs
 

@@ -1,7 +1,8 @@
 using System;
+using System.Runtime.InteropServices;
 using ImageGear.Core;
 using capability = App.FixedPoint.CapabilityBlock;
-using container = App.FixedPoint.ItemType;
+using itemType = App.FixedPoint.ItemType;
 using arrayContainer = TwainStructs.ArrayLayout;
 namespace ImageGear.TWAIN
 {
@@ -53,39 +54,38 @@ namespace ImageGear.TWAIN
         /// </summary>
         public void Clear()
         {
-            this.SetContainerValueType(ImGearCap.GetCapabilityValueType(ID));
+            this.SetContainerValueType(GetCapabilityValueType(ID));
         }
-        internal override container GetValueType()
+        internal override itemType GetValueType()
         {
             IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.StringCatalog.GetString(0x74c3f62a));
-            return (container)System.Runtime.InteropServices.Marshal.ReadInt16(fieldPtr);
+            return (itemType)Marshal.ReadInt16(fieldPtr);
         }
-        internal override void SetValueType(container valueType)
+        internal override void SetValueType(itemType valueType)
         {
             IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.EnumFieldNames.GetString(0x74c3f629));
-            System.Runtime.InteropServices.Marshal.WriteInt16(fieldPtr, Convert.ToInt16(valueType));
+            Marshal.WriteInt16(fieldPtr, Convert.ToInt16(valueType));
         }
         [Obsolete("Init is an internal method which will be removed from the public API in a future release.")]
         protected override void Init()
         {
-            // Container kind code 3 marks the array form. Derived classes override Init to set
-            // their own code and layout.
-            containerInfo.ConType = 3;
+            // Derived classes override Init to set their own container type and layout.
+            containerInfo.ConType = (ushort)ImGearContainerType.ARRAY;
         }
 
-        internal override void SetContainerValueType(container valueType)
+        internal override void SetContainerValueType(itemType valueType)
         {
             // An existing block must be unlocked before it is freed, and m_Data cleared so no one
             // reads through a pointer into freed memory.
             if (m_Data != IntPtr.Zero) {
                 GlobalUnlock(this.containerInfo.hContainer);
                 m_Data = IntPtr.Zero;
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(this.containerInfo.hContainer);
+                Marshal.FreeHGlobal(this.containerInfo.hContainer);
                 this.containerInfo.hContainer = IntPtr.Zero;
             }
             // Allocates only the header size, so the new block holds zero items until AddValue
             // grows it.
-            this.containerInfo.hContainer = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(m_ContainerType));
+            this.containerInfo.hContainer = Marshal.AllocHGlobal(Marshal.SizeOf(m_ContainerType));
             m_Data = GlobalLock(this.containerInfo.hContainer);
             // If the lock fails, m_Data stays zero and later field access would have no valid
             // base, so this throws instead.
@@ -101,11 +101,11 @@ namespace ImageGear.TWAIN
         protected int ArraySize {
             get {
                 IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.StringCatalog.GetString(0x74c3f629));
-                return System.Runtime.InteropServices.Marshal.ReadInt32(fieldPtr);
+                return Marshal.ReadInt32(fieldPtr);
             }
             set {
                 IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.EnumFieldNames.GetString(0x74c3f628));
-                System.Runtime.InteropServices.Marshal.WriteInt32(fieldPtr, value);
+                Marshal.WriteInt32(fieldPtr, value);
             }
         }
         /// <summary>
@@ -129,14 +129,13 @@ namespace ImageGear.TWAIN
             int newItems = ArraySize + 1;
             // The header plus every item, counting the new one. For example, a header of 12 bytes
             // and 4-byte items with two existing values gives 12 + 4*3 = 24 bytes.
-            int newSize = System.Runtime.InteropServices.Marshal.SizeOf(m_ContainerType) + GetValueSize(GetValueType()) * newItems;
+            int newSize = Marshal.SizeOf(m_ContainerType) + GetValueSize(GetValueType()) * newItems;
             // reallocate memory
             GlobalUnlock(containerInfo.hContainer);
             m_Data = IntPtr.Zero;
             // ReAllocHGlobal can move the block, so the handle is replaced and m_Data is taken
             // again from the new lock.
-            IntPtr newContainer = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(containerInfo.hContainer, (IntPtr)newSize);
-            containerInfo.hContainer = newContainer;
+            containerInfo.hContainer = Marshal.ReAllocHGlobal(containerInfo.hContainer, (IntPtr)newSize);
             m_Data = GlobalLock(containerInfo.hContainer);
             if (m_Data == IntPtr.Zero) {
                 ImGearException.ThrowError(ImGearErrorCodes.UnableToLockMemory, App.Text.ValueFieldNames.GetString(0x74c3f629));
@@ -152,13 +151,10 @@ namespace ImageGear.TWAIN
         /// 2 is 8 bytes past the field.
         /// </summary>
         private IntPtr GetItemPtr(int index) {
-            IntPtr itemList = new IntPtr();
-
             if (index < 0 || index >= ArraySize) ImGearException.ThrowError(ImGearErrorCodes.ArrayOutOfRange);
-            itemList = GetContainerFieldPtr(m_ContainerType, App.Text.StringCatalog.GetString(0x74c3f628));
+            IntPtr itemList = GetContainerFieldPtr(m_ContainerType, App.Text.StringCatalog.GetString(0x74c3f628));
 
-            IntPtr itemPtr = (IntPtr)(itemList.ToInt64() + GetValueSize(GetValueType()) * index);
-            return itemPtr;
+            return (IntPtr)(itemList.ToInt64() + GetValueSize(GetValueType()) * index);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using ImageGear.Core;
 using capability = App.FixedPoint.CapabilityBlock;
 using enumerationContainer = TwainStructs.EnumerationLayout;
@@ -27,27 +28,27 @@ namespace ImageGear.TWAIN
         public int CurrentValueIndex {
             get {
                 IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.StringResolver.GetString(0x74c3f60a));
-                return System.Runtime.InteropServices.Marshal.ReadInt32(fieldPtr);
+                return Marshal.ReadInt32(fieldPtr);
             }
             set {
                 if (value < 0 || value >= ArraySize) {
                     ImGearException.ThrowError(ImGearErrorCodes.ArrayOutOfRange, App.Text.StringResolver.GetString(0x74c3f609));
                 }
                 IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.StringCatalog.GetString(0x74c3f60a));
-                System.Runtime.InteropServices.Marshal.WriteInt32(fieldPtr, value);
+                Marshal.WriteInt32(fieldPtr, value);
             }
         }
         public int DefaultValueIndex {
             get {
                 IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.EnumFieldNames.GetString(0x74c3f634));
-                return System.Runtime.InteropServices.Marshal.ReadInt32(fieldPtr);
+                return Marshal.ReadInt32(fieldPtr);
             }
             set {
                 if (value < 0 || value >= ArraySize) {
                     ImGearException.ThrowError(ImGearErrorCodes.ArrayOutOfRange, App.Text.EnumFieldNames.GetString(0x74c3f60b));
                 }
                 IntPtr fieldPtr = GetContainerFieldPtr(m_ContainerType, App.Text.ValueFieldNames.GetString(0x74c3f602));
-                System.Runtime.InteropServices.Marshal.WriteInt32(fieldPtr, value);
+                Marshal.WriteInt32(fieldPtr, value);
             }
         }
 
@@ -57,7 +58,7 @@ namespace ImageGear.TWAIN
             // Swaps the layout type before the container is built, so inherited size and field
             // lookups use the enumeration layout.
             m_ContainerType = typeof(enumerationContainer);
-            containerInfo.ConType = 4;
+            containerInfo.ConType = (ushort)ImGearContainerType.ENUMERATION;
         }
     }
 }

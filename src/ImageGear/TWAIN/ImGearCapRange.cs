@@ -1,6 +1,8 @@
 using System;
+using System.Runtime.InteropServices;
+using ImageGear.Core;
 using capability = App.FixedPoint.CapabilityBlock;
-using container = App.FixedPoint.ItemType;
+using itemType = App.FixedPoint.ItemType;
 using rangeContainer = TwainStructs.RangeLayout;
 
 namespace ImageGear.TWAIN {
@@ -63,33 +65,33 @@ namespace ImageGear.TWAIN {
                 this.SetField(App.Text.ValueFieldNames.GetString(0x74c3f607), value);
             }
         }
-        internal override container GetValueType()
+        internal override itemType GetValueType()
         {
             IntPtr fieldPtr = GetContainerFieldPtr(typeof(rangeContainer), App.Text.EnumFieldNames.GetString(0x74c3f629));
-            return (container)System.Runtime.InteropServices.Marshal.ReadInt16(fieldPtr);
+            return (itemType)Marshal.ReadInt16(fieldPtr);
         }
-        internal override void SetValueType(container valueType)
+        internal override void SetValueType(itemType valueType)
         {
             IntPtr fieldPtr = GetContainerFieldPtr(typeof(rangeContainer), App.Text.ValueFieldNames.GetString(0x74c3f606));
-            System.Runtime.InteropServices.Marshal.WriteInt16(fieldPtr, Convert.ToInt16(valueType));
+            Marshal.WriteInt16(fieldPtr, Convert.ToInt16(valueType));
         }
         [Obsolete("Init is an internal method which will be removed from the public API in a future release.")]
         protected override void Init()
         {
-            containerInfo.ConType = 6;
+            containerInfo.ConType = (ushort)ImGearContainerType.RANGE;
         }
 
         /// <summary>
         /// The layout size does not depend on the item type, so an existing block is reused as is.
         /// Only the type field is rewritten.
         /// </summary>
-        internal override void SetContainerValueType(container valueType)
+        internal override void SetContainerValueType(itemType valueType)
         {
             if (m_Data == IntPtr.Zero) {
-                this.containerInfo.hContainer = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(typeof(rangeContainer)));
-                m_Data = ImGearCap.GlobalLock(this.containerInfo.hContainer);
+                this.containerInfo.hContainer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(rangeContainer)));
+                m_Data = GlobalLock(this.containerInfo.hContainer);
                 if (m_Data == IntPtr.Zero) {
-                    ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.UnableToLockMemory, App.Text.StringCatalog.GetString(0x74c3f62b));
+                    ImGearException.ThrowError(ImGearErrorCodes.UnableToLockMemory, App.Text.StringCatalog.GetString(0x74c3f62b));
                 }
             }
 
@@ -103,7 +105,7 @@ namespace ImageGear.TWAIN {
         }
         private void SetField(string fieldName, object value) {
             if (!IsSupportedValue(value)) {
-                ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.InvalidArguments);
+                ImGearException.ThrowError(ImGearErrorCodes.InvalidArguments);
             }
             IntPtr fieldPtr = GetContainerFieldPtr(typeof(rangeContainer), fieldName);
             SetItem(fieldPtr, value);
