@@ -221,8 +221,7 @@ namespace ImageGear.TWAIN
             {
                 // The version is read from the manager file's own version info each time, so it
                 // reflects the file on disk.
-                System.Diagnostics.FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(twainDriverPath);
-                return versionInfo.FileMajorPart;
+                return System.Diagnostics.FileVersionInfo.GetVersionInfo(twainDriverPath).FileMajorPart;
             }
         }
 
@@ -230,8 +229,7 @@ namespace ImageGear.TWAIN
         {
             get
             {
-                System.Diagnostics.FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(twainDriverPath);
-                return versionInfo.FileMinorPart;
+                return System.Diagnostics.FileVersionInfo.GetVersionInfo(twainDriverPath).FileMinorPart;
             }
         }
 
@@ -239,8 +237,7 @@ namespace ImageGear.TWAIN
         {
             get
             {
-                System.Diagnostics.FileVersionInfo versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(twainDriverPath);
-                return versionInfo.FileBuildPart;
+                return System.Diagnostics.FileVersionInfo.GetVersionInfo(twainDriverPath).FileBuildPart;
             }
         }
 
@@ -583,8 +580,7 @@ namespace ImageGear.TWAIN
                     {
                         mode = CoreIO.Options.StreamFileMode.Create;
                     }
-                    CoreIO.ImageStream stream = CoreIO.ImageStream.Open(pageFileName, mode, CoreIO.Options.StreamAccess.ReadWrite, CoreIO.Options.StreamShare.Read);
-                    using (stream)
+                    using (CoreIO.ImageStream stream = CoreIO.ImageStream.Open(pageFileName, mode, CoreIO.Options.StreamAccess.ReadWrite, CoreIO.Options.StreamShare.Read))
                     {
                         ImGearFileFormats.SavePageToImageStream(document.Pages[pageIndex], stream, pageIndex, PageSavingMode, fileFormat);
                     }
@@ -935,8 +931,8 @@ namespace ImageGear.TWAIN
             appIdentity.Version.Info = string.Format(TwainStrings.StringResolver.GetString(1958999588), 14, 0, 0);
             appIdentity.ProtocolMajor = 1;
             appIdentity.ProtocolMinor = 9;
-            // Supported groups 3 covers control and image, and no audio group is requested.
-            appIdentity.SupportedGroups = 3u;
+            // Control and image are supported, and no audio group is requested.
+            appIdentity.SupportedGroups = (uint)(TwainEnums.DataGroup.CONTROL | TwainEnums.DataGroup.IMAGE);
             appIdentity.Manufacturer = TwainStrings.StringCatalog.GetString(1958999588);
             appIdentity.ProductFamily = TwainStrings.StringCatalog.GetString(1958999611);
             appIdentity.ProductName = applicationName;
@@ -1127,7 +1123,7 @@ namespace ImageGear.TWAIN
             ImGearPage page = null;
             // Capability values come back boxed as long, so they are unboxed to long before
             // narrowing to the enum. A direct cast to int would throw on the boxed value.
-            ImGearXferType transferType = (ImGearXferType)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_XFERMECH);
+            ImGearXferType transferType = (ImGearXferType)(long)GetCurrentValue(ImGearCapabilities.ICAP_XFERMECH);
             string fileName;
             TwainEnums.FileType fileType;
             switch (transferType)
@@ -1147,14 +1143,14 @@ namespace ImageGear.TWAIN
                         fileType = ToTwainFileType(scanFileSettings.FileFormat);
                         if (!IsFileFormatSupported(fileType))
                         {
-                            fileType = (TwainEnums.FileType)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_IMAGEFILEFORMAT);
+                            fileType = (TwainEnums.FileType)(long)GetCurrentValue(ImGearCapabilities.ICAP_IMAGEFILEFORMAT);
                         }
                     }
                     else
                     {
                         // Outside AcquireToFile the device's current file format chooses the
                         // extension used with ImageFileName.
-                        fileType = (TwainEnums.FileType)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_IMAGEFILEFORMAT);
+                        fileType = (TwainEnums.FileType)(long)GetCurrentValue(ImGearCapabilities.ICAP_IMAGEFILEFORMAT);
                         fileName = BuildFileName(imageFileName, ToImGearFormat(fileType), pageNumber, true);
                     }
                     TransferFile(fileName, fileType);
@@ -1213,7 +1209,7 @@ namespace ImageGear.TWAIN
                     page = ImGearFileFormats.LoadPageFromImageStream(stream, 0);
                     // The DIB's own resolution is replaced with the one reported in the image
                     // info, converted through the device's current units.
-                    page.DIB.ImageResolution = (IImGearResolution)GetResolution(imageInfo);
+                    page.DIB.ImageResolution = GetResolution(imageInfo);
                     firstParameter.Value = firstValue;
                     secondParameter.Value = secondValue;
                 }
@@ -1255,7 +1251,7 @@ namespace ImageGear.TWAIN
         private ImGearPage TransferMemory()
         {
             ImGearPage page = null;
-            TwainEnums.Compression deviceCompression = (TwainEnums.Compression)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_COMPRESSION);
+            TwainEnums.Compression deviceCompression = (TwainEnums.Compression)(long)GetCurrentValue(ImGearCapabilities.ICAP_COMPRESSION);
             bool compressed = deviceCompression != TwainEnums.Compression.NONE;
             TwainArgs.SetupMemXferData setup = default(TwainArgs.SetupMemXferData);
             TwainEnums.ReturnCode returnCode = DsmEntrySetupMemXfer(ref appIdentity, ref sourceIdentity, TwainEnums.DataGroup.CONTROL, TwainEnums.DataArgType.SETUPMEMXFER, TwainEnums.MessageId.GET, ref setup);
@@ -1336,7 +1332,7 @@ namespace ImageGear.TWAIN
                         channelDepths[channel] = channelDepth;
                     }
                     page = new ImGearRasterPage(imageInfo.ImageWidth, imageInfo.ImageLength, colorSpace, channelDepths, true);
-                    page.DIB.ImageResolution = (IImGearResolution)resolution;
+                    page.DIB.ImageResolution = resolution;
                     page.DIB.Palette = CreatePalette(page.DIB.BitDepth);
                 }
                 if (countRows)
@@ -1353,7 +1349,7 @@ namespace ImageGear.TWAIN
                     // whenever the next strip might not fit after the bytes already received. For
                     // example, with a 131072-byte buffer, 120000 bytes received and a preferred
                     // size of 65536, it grows by growStep.
-                    if (compressed && (long)bytesReceived + preferredSize > bufferSize)
+                    if (compressed && bytesReceived + preferredSize > bufferSize)
                     {
                         bufferSize += growStep;
                         // ReAllocHGlobal may move the block, so the write pointer is rebuilt from
@@ -1443,12 +1439,12 @@ namespace ImageGear.TWAIN
                             // The decoder needs the device's bit order and pixel flavor to read
                             // the stream and map black and white correctly. Both are read at the
                             // current value, after the transfer.
-                            ImGearBitOrder bitOrder = (ImGearBitOrder)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_BITORDERCODES);
+                            ImGearBitOrder bitOrder = (ImGearBitOrder)(long)GetCurrentValue(ImGearCapabilities.ICAP_BITORDERCODES);
                             bool lsbFirst = bitOrder == ImGearBitOrder.LSBFIRST;
-                            ImGearPixelFlavor pixelFlavor = (ImGearPixelFlavor)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_PIXELFLAVOR);
+                            ImGearPixelFlavor pixelFlavor = (ImGearPixelFlavor)(long)GetCurrentValue(ImGearCapabilities.ICAP_PIXELFLAVOR);
                             bool vanilla = pixelFlavor == ImGearPixelFlavor.VANILLA;
                             CompressionCodecs.CcittDecoder decoder = new CompressionCodecs.CcittDecoder(lsbFirst, vanilla);
-                            byte[] compressedData = new byte[(long)bytesReceived];
+                            byte[] compressedData = new byte[bytesReceived];
                             Marshal.Copy(compressedBuffer, compressedData, 0, (int)bytesReceived);
                             CoreIO.ImageStream stream = CoreIO.ImageStream.FromBytes(compressedData, 0, (int)bytesReceived, CoreIO.Options.StreamAccess.Read);
                             switch (compression)
@@ -1463,7 +1459,7 @@ namespace ImageGear.TWAIN
                                     decoder.DecodeGroup4(stream, 0, page.DIB, imageInfo.ImageLength, 0);
                                     break;
                             }
-                            page.DIB.ImageResolution = (IImGearResolution)resolution;
+                            page.DIB.ImageResolution = resolution;
                         }
                     }
                     else
@@ -1488,7 +1484,7 @@ namespace ImageGear.TWAIN
                                     // Rows beyond the page height are clipped so that
                                     // UpdateRowFrom never writes past the last row. For example,
                                     // YOffset 990 with 20 rows on a 1000-row page keeps 10 rows.
-                                    if ((long)(memoryTransfer.YOffset + memoryTransfer.Rows) > page.DIB.Height)
+                                    if (memoryTransfer.YOffset + memoryTransfer.Rows > page.DIB.Height)
                                     {
                                         memoryTransfer.Rows = (uint)page.DIB.Height - memoryTransfer.YOffset;
                                     }
@@ -1497,7 +1493,7 @@ namespace ImageGear.TWAIN
                                     int bitsPerChannel = page.DIB.BitsPerChannel;
                                     // One row buffer sized from BytesPerRow is reused for every
                                     // row in the strip.
-                                    byte[] rowBytes = new byte[(long)memoryTransfer.BytesPerRow];
+                                    byte[] rowBytes = new byte[memoryTransfer.BytesPerRow];
                                     Array rowValues = null;
                                     switch (bitsPerChannel)
                                     {
@@ -1558,7 +1554,7 @@ namespace ImageGear.TWAIN
                                         rowPointer = (IntPtr)(rowPointer.ToInt64() + memoryTransfer.BytesPerRow);
                                         if (countRows)
                                         {
-                                            imageInfo.ImageLength = imageInfo.ImageLength + 1;
+                                            imageInfo.ImageLength++;
                                         }
                                     }
                                 }
@@ -1820,20 +1816,14 @@ namespace ImageGear.TWAIN
                 // extension.
                 if (multiPageFormat && !separatePages || !scanFileSettings.MultiPageScan)
                 {
-                    fileName = string.Copy(baseName);
+                    fileName = baseName;
                 }
                 else
                 {
                     extension = Path.GetExtension(baseName);
                     string nameWithoutExtension = Path.GetFileNameWithoutExtension(baseName);
                     string directoryName = Path.GetDirectoryName(baseName);
-                    string[] parts = new string[5];
-                    parts[0] = directoryName;
-                    parts[1] = TwainStrings.StringCatalog.GetString(1958999607);
-                    parts[2] = nameWithoutExtension;
-                    parts[3] = Convert.ToString(pageNumber);
-                    parts[4] = extension;
-                    fileName = string.Concat(parts);
+                    fileName = directoryName + TwainStrings.StringCatalog.GetString(1958999607) + nameWithoutExtension + pageNumber + extension;
                     // Each per-page file is deleted in advance, so an existing file is opened
                     // fresh by name.
                     File.Delete(fileName);
@@ -1849,8 +1839,8 @@ namespace ImageGear.TWAIN
             {
                 // Palette setup depends on the device's current pixel type and flavor, not on the
                 // image info from the transfer.
-                ImGearPixelType pixelType = (ImGearPixelType)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_PIXELTYPE);
-                ImGearPixelFlavor pixelFlavor = (ImGearPixelFlavor)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_PIXELFLAVOR);
+                ImGearPixelType pixelType = (ImGearPixelType)(long)GetCurrentValue(ImGearCapabilities.ICAP_PIXELTYPE);
+                ImGearPixelFlavor pixelFlavor = (ImGearPixelFlavor)(long)GetCurrentValue(ImGearCapabilities.ICAP_PIXELFLAVOR);
                 switch (pixelType)
                 {
                     case ImGearPixelType.BW:
@@ -1911,9 +1901,9 @@ namespace ImageGear.TWAIN
                         {
                             // Entries are placed by their own Index field, so the device may list
                             // colors in any order.
-                            palette[(int)devicePalette.Colors[colorIndex].Index].Red = devicePalette.Colors[colorIndex].Channel1;
-                            palette[(int)devicePalette.Colors[colorIndex].Index].Green = devicePalette.Colors[colorIndex].Channel2;
-                            palette[(int)devicePalette.Colors[colorIndex].Index].Blue = devicePalette.Colors[colorIndex].Channel3;
+                            palette[devicePalette.Colors[colorIndex].Index].Red = devicePalette.Colors[colorIndex].Channel1;
+                            palette[devicePalette.Colors[colorIndex].Index].Green = devicePalette.Colors[colorIndex].Channel2;
+                            palette[devicePalette.Colors[colorIndex].Index].Blue = devicePalette.Colors[colorIndex].Channel3;
                         }
                         break;
                     case ImGearPixelType.RGB:
@@ -1984,7 +1974,7 @@ namespace ImageGear.TWAIN
             FixedToFraction(imageInfo.YResolution, out numerator, out denominator);
             resolution.YNumerator = numerator;
             resolution.YDenominator = denominator;
-            ImGearUnits units = (ImGearUnits)(int)(long)GetCurrentValue(ImGearCapabilities.ICAP_UNITS);
+            ImGearUnits units = (ImGearUnits)(long)GetCurrentValue(ImGearCapabilities.ICAP_UNITS);
             // Units not listed here, such as millimetres, leave Units at its default and keep the
             // raw fraction unchanged.
             switch (units)
